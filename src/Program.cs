@@ -286,7 +286,7 @@ internal static async Task ProcessLineAsync(string line)
         if (!string.IsNullOrEmpty(ffmpegPath) && File.Exists(ffmpegPath))
         {
             var ffDir = Path.GetDirectoryName(dst);
-            if (ffDir != null) Directory.CreateDirectory(ffDir);
+            if (!string.IsNullOrEmpty(ffDir)) Directory.CreateDirectory(ffDir);
             var ffpsi = new ProcessStartInfo
             {
                 FileName = ffmpegPath,
@@ -416,7 +416,7 @@ internal static async Task ProcessLineAsync(string line)
                 outR.ReadBytes(bytes);
 
                 var dirOut = Path.GetDirectoryName(dst);
-                if (dirOut != null) Directory.CreateDirectory(dirOut);
+                if (!string.IsNullOrEmpty(dirOut)) Directory.CreateDirectory(dirOut);
                 File.WriteAllBytes(dst, bytes);
 
                 return (true, null);
@@ -432,7 +432,7 @@ internal static async Task ProcessLineAsync(string line)
         // Without a usable ffmpeg path the video fails with no reason of its own.
         if (string.IsNullOrEmpty(ffmpegPath) || !File.Exists(ffmpegPath)) return false;
         var dirOut = Path.GetDirectoryName(dst);
-        if (dirOut != null) Directory.CreateDirectory(dirOut);
+        if (!string.IsNullOrEmpty(dirOut)) Directory.CreateDirectory(dirOut);
         // -vframes 1 singolo frame
         // -vf scale=200:-2 con rapporto auto
         var psi = new ProcessStartInfo
@@ -522,7 +522,7 @@ internal static async Task ProcessLineAsync(string line)
                         var bytes2 = new byte[outStream.Size];
                         outR.ReadBytes(bytes2);
                         var dirOut = Path.GetDirectoryName(dst);
-                        if (dirOut != null) Directory.CreateDirectory(dirOut);
+                        if (!string.IsNullOrEmpty(dirOut)) Directory.CreateDirectory(dirOut);
                         File.WriteAllBytes(dst, bytes2);
                         return true;
                     }
