@@ -52,17 +52,12 @@ namespace Windows.Data.Pdf
         {
             this.pdf = pdf;
             this.index = index;
+            var points = Conversion.GetPageSize(pdf, index);
+            Size = new Windows.Foundation.Size { Width = points.Width, Height = points.Height };
         }
 
         // The page's size in points.
-        public Windows.Foundation.Size Size
-        {
-            get
-            {
-                var points = Conversion.GetPageSize(pdf, index);
-                return new Windows.Foundation.Size { Width = points.Width, Height = points.Height };
-            }
-        }
+        public Windows.Foundation.Size Size { get; }
 
         // Renders the page on white at the options' size and writes it into the stream as PNG.
         public Task RenderToStreamAsync(InMemoryRandomAccessStream outputStream, PdfPageRenderOptions options)
