@@ -137,6 +137,9 @@ class Program
                 // in parallel.
                 await ProcessJobAsync(processing);
             }
+
+            // Idle counts from the end of the batch, so jobs queued during it are picked up.
+            idleStart = DateTime.UtcNow;
         }
 
         return 0;
@@ -203,7 +206,7 @@ internal static async Task ProcessLineAsync(string line)
             ty = parts[0];
             src = parts[1];
             dst = parts[2];
-            if (parts.Length > 3) int.TryParse(parts[3], out sz);
+            if (parts.Length > 3 && int.TryParse(parts[3], out var n)) sz = n;
             // ffmpegPath serve a video e immagini
             if ((ty == "vid" || ty == "img") && parts.Length > 4) ffmpegPath = parts[4];
         }
@@ -213,7 +216,7 @@ internal static async Task ProcessLineAsync(string line)
             ty = "pdf";
             src = parts[0];
             dst = parts[1];
-            if (parts.Length > 2) int.TryParse(parts[2], out sz);
+            if (parts.Length > 2 && int.TryParse(parts[2], out var n)) sz = n;
         }
 
         // skip se già esiste (idempotente per ri-bombardamenti successivi)
@@ -364,8 +367,9 @@ internal static async Task ProcessLineAsync(string line)
             catch (Exception ex1) { return (false, $"[{ffReason}] decode:{ex1.GetType().Name}:0x{ex1.HResult:X8}:{ex1.Message}"); }
 
             // ===== Resize con InterpolationMode Fant =====
-            uint ow = decoder.PixelWidth;
-            uint oh = decoder.PixelHeight;
+            // The size after the EXIF orientation, which GetPixelDataAsync applies before the transform.
+            uint ow = decoder.OrientedPixelWidth;
+            uint oh = decoder.OrientedPixelHeight;
             if (ow == 0 || oh == 0) return (false, "zero-dimensions");
 
             uint tw, th;

@@ -1,6 +1,6 @@
 // Stand-in for WinRT's Windows.Graphics.Imaging, which Linux can't have: only the members that
-// Program.cs calls, decoding, scaling and encoding through SkiaSharp. EXIF orientation and colour
-// management are not applied. Windows builds use the real WinRT.
+// Program.cs calls, decoding, scaling and encoding through SkiaSharp. Colour management is not
+// applied. Windows builds use the real WinRT.
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -44,12 +44,21 @@ namespace Windows.Graphics.Imaging
 
     public sealed class BitmapDecoder
     {
+        // The decoded pixels, already turned as the image's EXIF orientation says.
         private readonly SKBitmap decoded;
+        private readonly bool turned;
 
-        private BitmapDecoder(SKBitmap decoded) => this.decoded = decoded;
+        private BitmapDecoder(SKBitmap decoded, bool turned)
+        {
+            this.decoded = decoded;
+            this.turned = turned;
+        }
 
-        public uint PixelWidth => (uint)decoded.Width;
-        public uint PixelHeight => (uint)decoded.Height;
+        // The size as stored, before the EXIF orientation.
+        public uint PixelWidth => (uint)(turned ? decoded.Height : decoded.Width);
+        public uint PixelHeight => (uint)(turned ? decoded.Width : decoded.Height);
+        public uint OrientedPixelWidth => (uint)decoded.Width;
+        public uint OrientedPixelHeight => (uint)decoded.Height;
 
         // Decodes the stream from its current position; like WinRT, throws when it holds no image.
         public static Task<BitmapDecoder> CreateAsync(InMemoryRandomAccessStream stream)
@@ -58,8 +67,35 @@ namespace Windows.Graphics.Imaging
             using (var codec = SKCodec.Create(data))
             {
                 if (codec == null) throw new InvalidDataException("no decoder for this image");
-                return Task.FromResult(new BitmapDecoder(SKBitmap.Decode(codec)));
+                var origin = codec.EncodedOrigin;
+                return Task.FromResult(new BitmapDecoder(Upright(SKBitmap.Decode(codec), origin), origin >= SKEncodedOrigin.LeftTop));
             }
+        }
+
+        // Redraws the stored pixels as the EXIF orientation says, as WinRT does before any transform.
+        private static SKBitmap Upright(SKBitmap stored, SKEncodedOrigin origin)
+        {
+            if (origin == SKEncodedOrigin.TopLeft) return stored;
+            int w = stored.Width, h = stored.Height;
+            bool turned = origin >= SKEncodedOrigin.LeftTop;
+            var upright = new SKBitmap(new SKImageInfo(turned ? h : w, turned ? w : h, stored.ColorType, stored.AlphaType));
+            using (var canvas = new SKCanvas(upright))
+            {
+                // Where stored pixel (x, y) lands: x' = a x + b y + c, y' = d x + e y + f.
+                canvas.SetMatrix(origin switch
+                {
+                    SKEncodedOrigin.TopRight => new SKMatrix(-1, 0, w, 0, 1, 0, 0, 0, 1),
+                    SKEncodedOrigin.BottomRight => new SKMatrix(-1, 0, w, 0, -1, h, 0, 0, 1),
+                    SKEncodedOrigin.BottomLeft => new SKMatrix(1, 0, 0, 0, -1, h, 0, 0, 1),
+                    SKEncodedOrigin.LeftTop => new SKMatrix(0, 1, 0, 1, 0, 0, 0, 0, 1),
+                    SKEncodedOrigin.RightTop => new SKMatrix(0, -1, h, 1, 0, 0, 0, 0, 1),
+                    SKEncodedOrigin.RightBottom => new SKMatrix(0, -1, h, -1, 0, w, 0, 0, 1),
+                    _ => new SKMatrix(0, 1, 0, -1, 0, w, 0, 0, 1),
+                });
+                canvas.DrawBitmap(stored, 0, 0, SKSamplingOptions.Default);
+            }
+            stored.Dispose();
+            return upright;
         }
 
         // RGBA bytes, premultiplied, scaled to the transform's size (the only format the callers ask for).

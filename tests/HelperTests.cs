@@ -78,18 +78,32 @@ public class HelperTests : IDisposable
     {
         var png = MakeWithFfmpeg("portrait.png", "-f", "lavfi", "-i", "color=c=green:s=240x320", "-frames:v", "1");
         var video = MakeWithFfmpeg("clip.mp4", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=10", "-t", "1");
+        // Stored 320x240 with EXIF orientation 6, so it is shown a quarter turn clockwise, 240x320.
+        var stored = File.ReadAllBytes(MakeWithFfmpeg("stored.jpg", "-f", "lavfi", "-i", "color=c=blue:s=320x240", "-frames:v", "1"));
+        var exif = Convert.FromHexString("FFE10022457869660000" + "4D4D002A000000080001" + "011200030000000100060000" + "00000000");
+        var sideways = Path.Combine(dir, "sideways.jpg");
+        File.WriteAllBytes(sideways, stored[..2].Concat(exif).Concat(stored[2..]).ToArray());
+        // An ffmpeg that queues one more job, then takes longer than the 5 s idle time.
+        var slow = Write("slow-ffmpeg.sh",
+            $"#!/bin/sh\nprintf 'img\\t{png}\\t{Out("late.jpg")}\\t120\\n' > {dir}/queue/late.tsv\nsleep 6\nexec {Ffmpeg} \"$@\"\n");
+        File.SetUnixFileMode(slow, UnixFileMode.UserRead | UnixFileMode.UserExecute);
         var lines = Watch("media.tsv",
             $"img\t{png}\t{Out("ffmpeg.jpg")}\t120\t{Ffmpeg}",
             $"img\t{png}\t{Out("native.jpg")}\t120",
             $"img\t{Write("broken.png", "not an image")}\t{Out("broken.jpg")}\t120",
             $"vid\t{video}\t{Out("frame.jpg")}\t120\t{Ffmpeg}",
-            $"vid\t{video}\t{Out("no-ffmpeg.jpg")}");
+            $"vid\t{video}\t{Out("no-ffmpeg.jpg")}",
+            $"img\t{sideways}\t{Out("upright.jpg")}\t80",
+            $"vid\t{video}\t{Out("slow.jpg")}\t120\t{slow}");
         // ffmpeg scales the width to size; the native path makes the longer side size.
         Assert.Equal((120, 160), JpegSize(Out("ffmpeg.jpg")));
         Assert.Equal((90, 120), JpegSize(Out("native.jpg")));
+        Assert.Equal((60, 80), JpegSize(Out("upright.jpg")));
         // A video frame is always 200 wide.
         Assert.Equal((200, 150), JpegSize(Out("frame.jpg")));
-        Assert.Equal(5, lines.Length);
+        // The job queued while the batch ran is done before the daemon goes idle.
+        Assert.Equal((90, 120), JpegSize(Out("late.jpg")));
+        Assert.Equal(8, lines.Length);
         Assert.Contains("OK\t" + Out("ffmpeg.jpg"), lines);
         Assert.Contains("OK\t" + Out("native.jpg"), lines);
         Assert.Contains("OK\t" + Out("frame.jpg"), lines);
