@@ -46,17 +46,9 @@ namespace Windows.Graphics.Imaging
     {
         // The decoded pixels, already turned as the image's EXIF orientation says.
         private readonly SKBitmap decoded;
-        private readonly bool turned;
 
-        private BitmapDecoder(SKBitmap decoded, bool turned)
-        {
-            this.decoded = decoded;
-            this.turned = turned;
-        }
+        private BitmapDecoder(SKBitmap decoded) => this.decoded = decoded;
 
-        // The size as stored, before the EXIF orientation.
-        public uint PixelWidth => (uint)(turned ? decoded.Height : decoded.Width);
-        public uint PixelHeight => (uint)(turned ? decoded.Width : decoded.Height);
         public uint OrientedPixelWidth => (uint)decoded.Width;
         public uint OrientedPixelHeight => (uint)decoded.Height;
 
@@ -67,8 +59,7 @@ namespace Windows.Graphics.Imaging
             using (var codec = SKCodec.Create(data))
             {
                 if (codec == null) throw new InvalidDataException("no decoder for this image");
-                var origin = codec.EncodedOrigin;
-                return Task.FromResult(new BitmapDecoder(Upright(SKBitmap.Decode(codec), origin), origin >= SKEncodedOrigin.LeftTop));
+                return Task.FromResult(new BitmapDecoder(Upright(SKBitmap.Decode(codec), codec.EncodedOrigin)));
             }
         }
 
