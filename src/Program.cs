@@ -145,7 +145,7 @@ class Program
         return 0;
     }
 
-internal static async Task ProcessJobAsync(string jobFile)
+    internal static async Task ProcessJobAsync(string jobFile)
     {
         string[] lines;
         try
@@ -183,7 +183,7 @@ internal static async Task ProcessJobAsync(string jobFile)
         }
     }
 
-internal static async Task ProcessLineAsync(string line)
+    internal static async Task ProcessLineAsync(string line)
     {
         // The line was already trimmed, so empty trailing fields (trailing tabs) are gone.
         var parts = line.Split('\t');
