@@ -386,7 +386,7 @@ class Program
             };
 
             // ===== Pixel data =====
-            Windows.Graphics.Imaging.PixelDataProvider pixels;
+            PixelDataProvider pixels;
             try
             {
                 // The format and alpha mode here must match those passed to SetPixelData below,
