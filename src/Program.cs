@@ -330,10 +330,10 @@ class Program
                     ffReason = "ffmpeg-exit" + ffproc.ExitCode + ":" + detail.Replace('\n', ' ').Replace('\r', ' ');
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 // A null reason here means Process.Start or the stream setup threw, not a timeout.
-                if (ffReason == null) ffReason = "ffmpeg-start:" + ex2.GetType().Name;
+                if (ffReason == null) ffReason = "ffmpeg-start:" + ex.GetType().Name;
             }
         }
         else
@@ -364,7 +364,7 @@ class Program
             {
                 decoder = await BitmapDecoder.CreateAsync(inStream);
             }
-            catch (Exception ex1) { return (false, $"[{ffReason}] decode:{ex1.GetType().Name}:0x{ex1.HResult:X8}:{ex1.Message}"); }
+            catch (Exception ex) { return (false, $"[{ffReason}] decode:{ex.GetType().Name}:0x{ex.HResult:X8}:{ex.Message}"); }
 
             // ===== Resize con InterpolationMode Fant =====
             // The size after the EXIF orientation, which GetPixelDataAsync applies before the transform.
@@ -476,13 +476,12 @@ class Program
     // ============================================================
     internal static async Task<bool> RenderOneAsync(string src, string dst, int sz)
     {
-        byte[] bytes;
-        // 1) leggi PDF dallo src
-        bytes = File.ReadAllBytes(src);
+        // leggi PDF dallo src
+        var inputBytes = File.ReadAllBytes(src);
         using (var inStream = new InMemoryRandomAccessStream())
         {
             var dw = new DataWriter(inStream.GetOutputStreamAt(0));
-            dw.WriteBytes(bytes);
+            dw.WriteBytes(inputBytes);
             await dw.StoreAsync();
             dw.DetachStream();
             dw.Dispose();
@@ -523,11 +522,11 @@ class Program
                         if (outStream.Size == 0) return false;
                         var outR = new DataReader(outStream.GetInputStreamAt(0));
                         await outR.LoadAsync((uint)outStream.Size);
-                        var bytes2 = new byte[outStream.Size];
-                        outR.ReadBytes(bytes2);
+                        var bytes = new byte[outStream.Size];
+                        outR.ReadBytes(bytes);
                         var dirOut = Path.GetDirectoryName(dst);
                         if (!string.IsNullOrEmpty(dirOut)) Directory.CreateDirectory(dirOut);
-                        File.WriteAllBytes(dst, bytes2);
+                        File.WriteAllBytes(dst, bytes);
                         return true;
                     }
                 }
