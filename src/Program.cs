@@ -116,9 +116,6 @@ class Program
                 continue;
             }
 
-            // C'e' lavoro: resetta il timer idle.
-            idleStart = DateTime.UtcNow;
-
             foreach (var jobFile in jobs)
             {
                 string processing = jobFile + ".processing";
@@ -138,6 +135,7 @@ class Program
                 await ProcessJobAsync(processing);
             }
 
+            // C'e' lavoro: resetta il timer idle.
             // Idle counts from the end of the batch, so jobs queued during it are picked up.
             idleStart = DateTime.UtcNow;
         }
